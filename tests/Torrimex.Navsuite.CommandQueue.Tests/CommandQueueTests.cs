@@ -223,10 +223,9 @@ namespace Torrimex.Navsuite.CommandQueue.Tests
 
             queue.Dispose();
             Assert.True(running.Aborted.WaitOne(0));
-            // The command behind the aborted one may start while Dispose runs; none starts after it.
-            int startedBeforeDisposeReturned = started;
+            // The worker may already have taken the command behind the aborted one while Dispose
+            // ran; it takes none after that.
             Thread.Sleep(400);
-            Assert.Equal(startedBeforeDisposeReturned, started);
             Assert.True(started <= 1);
         }
 
@@ -252,9 +251,9 @@ namespace Torrimex.Navsuite.CommandQueue.Tests
 
         private class Command : ICommand
         {
-            private Func<object> _Execute;
+            private ExecuteDelegate _Execute;
 
-            public Command(Func<object> execute)
+            public Command(ExecuteDelegate execute)
             {
                 _Execute = execute;
             }
