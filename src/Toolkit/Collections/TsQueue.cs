@@ -109,7 +109,6 @@ namespace Torrimex.Toolkit.Collections
                         _DequeueThreads[i] = thread;
                         thread.Start();
                     }
-                    Monitor.PulseAll(_Lock);
                 }
             }
         }
