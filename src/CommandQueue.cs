@@ -326,7 +326,7 @@ namespace Torrimex.Navsuite.CommandQueue
                     }
 
                 }
-                catch(Exception ogEx)
+                catch(Exception ex)
                 {
 					if(_TimeoutTimer != null)
 					{
@@ -342,7 +342,7 @@ namespace Torrimex.Navsuite.CommandQueue
                     {
                         // Publishing is wrapped as well, so a logging failure cannot end the
                         // worker thread.
-                        ExceptionManager.Publish(ogEx);
+                        ExceptionManager.Publish(ex);
                     }
                     catch
                     {
